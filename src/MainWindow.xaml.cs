@@ -75,7 +75,7 @@ namespace TelneVan
             Toolbox.MarqueeToolRequested += (s, e) => Designer.ArmMarquee();
 
             Toolbox.SizeApplied += (s, sz) => { Designer.SetLabelSize(sz.Width, sz.Height); MarkDirty(); };
-            Toolbox.GridApplied += (s, g) => { Designer.ApplyGrid(g.On, g.Spacing); MarkDirty(); };
+            Toolbox.GridApplied += (s, g) => { Designer.ApplyGrid(g.Visible, g.Spacing); MarkDirty(); };
 
             PropertyPanel.PropertyUpdated += (_, __) => { MarkDirty(); };
             PropertyPanel.DeleteRequested += (_, __) => { MarkDirty(); };
@@ -1238,9 +1238,9 @@ namespace TelneVan
             var machineId = MachineIdProvider.GetMachineId();
 
             var vm = new AboutViewModel(
-                info: li,
+                license: li,
                 machineId: machineId,
-                onActivate: () => new ActivationDialog
+                openActivation: () => new ActivationDialog
                 {
                     Owner = this,
                     ApiBase = "https://licensing.example"
