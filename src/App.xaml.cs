@@ -77,7 +77,7 @@ namespace TelneVan
                     var svc = new LicensingService(ApiBase);
                     var (licStatus, _) = await svc.LoadStatusAsync(ApiBase);
                     bool needActivation =
-                        licStatus == LicenseStatus.NotActivated ||
+                        licStatus == LicenseStatus.NeedActivation ||
                         licStatus == LicenseStatus.Expired ||
                         licStatus == LicenseStatus.TamperedOrReinstall ||
                         licStatus == LicenseStatus.InternetRequired;
@@ -98,7 +98,7 @@ namespace TelneVan
                         // Auto open website
                         Process.Start(new ProcessStartInfo("https://product-site.example") { UseShellExecute = true });
 
-                        // Repeats until the service reports Active or LifetimeActive. Any other
+                        // Repeats until the service reports Active or Perpetual. Any other
                         // status after a dialog re-prompts, and only cancelling the dialog leaves
                         // the loop.
                         while (true)
@@ -115,7 +115,7 @@ namespace TelneVan
                             }
 
                             (licStatus, _) = await svc.LoadStatusAsync(ApiBase);
-                            if (licStatus == LicenseStatus.Active || licStatus == LicenseStatus.LifetimeActive)
+                            if (licStatus == LicenseStatus.Active || licStatus == LicenseStatus.Perpetual)
                                 break;
 
                             System.Windows.MessageBox.Show(

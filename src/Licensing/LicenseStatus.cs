@@ -14,6 +14,9 @@ namespace TelneVan.Licensing
         Blocked = 4,
 
         InternetRequired = 5,
-        Error = 6
+        Error = 6,
+
+        Active = 7,
+        TamperedOrReinstall = 8
     }
 }
