@@ -35,14 +35,16 @@ namespace TelneVan.Controls
             };
 
             // ★ダブルクリックで選択ダイアログ
-            MouseLeftButtonDown += (s, e) =>
+            // Hooked with handledEventsToo: DraggableControl's preview handler marks a double click
+            // handled, and the preview and bubbling events share their event data.
+            AddHandler(MouseLeftButtonDownEvent, new System.Windows.Input.MouseButtonEventHandler((s, e) =>
             {
                 if (e.ClickCount == 2)
                 {
                     PickImage();
                     e.Handled = true;
                 }
-            };
+            }), true);
 
             return _img;
         }

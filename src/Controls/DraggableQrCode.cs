@@ -15,13 +15,13 @@ namespace TelneVan.Controls
     /// </summary>
     public class DraggableQrCode : DraggableControl
     {
-        private readonly Image _img = new Image
+        protected readonly Image _img = new Image
         {
             Stretch = Stretch.Fill,
             SnapsToDevicePixels = true
         };
 
-        private string _value = "HELLO";
+        protected string _value = "HELLO";
         /// <summary>
         /// _designValue is what gets saved; _value is what is shown and may temporarily hold a
         /// bound data value.
@@ -44,7 +44,7 @@ namespace TelneVan.Controls
         /// Picks the first positive, non-NaN size, then clamps to 16..1024 px. Example: ActualWidth
         /// 0 and Width NaN give 120; Width 2000 gives 1024.
         /// </summary>
-        private static int SafeSize(double primary, double fallback, int @default = 120)
+        protected static int SafeSize(double primary, double fallback, int @default = 120)
         {
             double size = !double.IsNaN(primary) && primary > 0 ? primary
                 : !double.IsNaN(fallback) && fallback > 0 ? fallback
@@ -53,7 +53,7 @@ namespace TelneVan.Controls
             return (int)Math.Round(size);
         }
 
-        private void Refresh()
+        protected virtual void Refresh()
         {
             int targetW = SafeSize(ActualWidth, Width, 120);
             int targetH = SafeSize(ActualHeight, Height, 120);
