@@ -279,13 +279,16 @@ namespace TelneVan.Services
             OnPropertyChanged(nameof(RowCount));
             OnPropertyChanged(nameof(HasData));
             SourceDescription = description;
-            DataSetChanged?.Invoke(this, EventArgs.Empty);
 
             // Every load resets to the first row, or to -1 for an empty table.
             if (table.Rows.Count > 0)
                 SetCurrentRowIndex(0);
             else
                 SetCurrentRowIndex(-1);
+
+            // Raised after the row is set, so listeners read the new table's values even when the
+            // index stays the same and no CurrentRecordChanged comes.
+            DataSetChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>

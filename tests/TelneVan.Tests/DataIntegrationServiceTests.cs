@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Microsoft.Data.Sqlite;
 using TelneVan.Services;
@@ -54,7 +55,10 @@ namespace TelneVan.Tests
             Assert.Equal("customers", data.SelectedTable);
             Assert.Equal(2, data.RowCount);
 
+            string? shownCode = null;
+            data.DataSetChanged += (_, __) => shownCode = data.CurrentValues?.GetValueOrDefault("code");
             data.SelectedTable = "products";
+            Assert.Equal("P1", shownCode);
             Assert.Equal(new[] { "code", "price" }, data.Columns);
             Assert.Equal("P1", data.CurrentValues!["code"]);
             Assert.Equal("", data.CurrentValues["price"]);
