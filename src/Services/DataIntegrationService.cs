@@ -286,15 +286,14 @@ namespace TelneVan.Services
             else
                 SetCurrentRowIndex(-1);
 
-            // Raised after the row is set, so listeners read the new table's values even when the
-            // index stays the same and no CurrentRecordChanged comes.
+            // Raised after the row is set, so listeners read the new table's values.
             DataSetChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
         /// Out-of-range requests are clamped rather than rejected, so MoveNext on the last row
-        /// stays on it. The values are rebuilt even when the index is unchanged, because the table
-        /// may have been replaced under the same index.
+        /// stays on it. The values are rebuilt and CurrentRecordChanged raised even when the index is
+        /// unchanged, because the table may have been replaced under the same index.
         /// </summary>
         private void SetCurrentRowIndex(int index)
         {
@@ -315,8 +314,7 @@ namespace TelneVan.Services
             if (changed)
                 OnPropertyChanged(nameof(CurrentRowIndex));
             OnPropertyChanged(nameof(RowStatus));
-            if (changed)
-                CurrentRecordChanged?.Invoke(this, EventArgs.Empty);
+            CurrentRecordChanged?.Invoke(this, EventArgs.Empty);
         }
 
         private void UpdateCurrentValues()
@@ -419,12 +417,13 @@ namespace TelneVan.Services
                     raw = $"Column{i + 1}";
 
                 // Repeats get a counter suffix that ignores case, so "Name,name,Name" gives Name,
-                // name_2, Name_3.
+                // name_2, Name_3; a suffixed name already taken by another header is skipped.
                 if (seen.TryGetValue(raw, out int count))
                 {
-                    count++;
+                    do count++; while (seen.ContainsKey($"{raw}_{count}"));
                     seen[raw] = count;
                     raw = $"{raw}_{count}";
+                    seen[raw] = 1;
                 }
                 else
                 {

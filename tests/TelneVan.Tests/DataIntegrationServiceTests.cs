@@ -57,8 +57,11 @@ namespace TelneVan.Tests
 
             string? shownCode = null;
             data.DataSetChanged += (_, __) => shownCode = data.CurrentValues?.GetValueOrDefault("code");
+            string? recordCode = null;
+            data.CurrentRecordChanged += (_, __) => recordCode = data.CurrentValues?.GetValueOrDefault("code");
             data.SelectedTable = "products";
             Assert.Equal("P1", shownCode);
+            Assert.Equal("P1", recordCode);
             Assert.Equal(new[] { "code", "price" }, data.Columns);
             Assert.Equal("P1", data.CurrentValues!["code"]);
             Assert.Equal("", data.CurrentValues["price"]);
