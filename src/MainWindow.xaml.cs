@@ -714,6 +714,8 @@ namespace TelneVan
             if (!EnsureSavedOrCancel("exiting"))
                 return;
 
+            // The answer is already given, so Closing does not ask it a second time.
+            MarkClean();
             Close();
         }
 
@@ -733,7 +735,9 @@ namespace TelneVan
             {
                 CommitPendingEdits();
 
-                if (string.IsNullOrWhiteSpace(_currentFilePath))
+                // The current path is set only once the save succeeds.
+                var path = _currentFilePath;
+                if (string.IsNullOrWhiteSpace(path))
                 {
                     var dlg = new SaveFileDialog
                     {
@@ -743,10 +747,10 @@ namespace TelneVan
                     if (dlg.ShowDialog() != true)
                         return false;
 
-                    _currentFilePath = dlg.FileName;
+                    path = dlg.FileName;
                 }
 
-                var full = NormalizeLabelSavePath(_currentFilePath);
+                var full = NormalizeLabelSavePath(path);
                 PrepareImagesForSave(full);
                 RecipeService.Save(Designer.BuildRecipe(), full);
 
@@ -1083,7 +1087,7 @@ namespace TelneVan
 
         /// <summary>
         /// Accepts "150" or "150%" as 1.5, clamped to 10–400%, so "1000" gives 4.0. Invariant
-        /// culture with NumberStyles.Any reads "1,5" as 15, since the comma is a thousands
+        /// culture with NumberStyles.Float refuses "1,5", since it allows no thousands
         /// separator. Unparseable text is replaced by the slider value. Valid input is shown again
         /// through ZoomChanged, not here.
         /// </summary>
@@ -1094,7 +1098,7 @@ namespace TelneVan
 
             string raw = ZoomTextBox.Text?.Trim().TrimEnd('%') ?? string.Empty;
 
-            if (!double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out double percent))
+            if (!double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double percent))
             {
                 UpdateZoomDisplay((ZoomSlider?.Value ?? 100.0) / 100.0);
                 return;
@@ -1253,7 +1257,7 @@ namespace TelneVan
 
         /// <summary>
         /// As a preview handler on the window, this sees keys before the focused control, and a
-        /// handled key never reaches that control. Arrows therefore move the selection even while a
+        /// handled key never reaches that control. Arrows therefore move the selection only while no
         /// text box has focus.
         /// </summary>
         private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -1271,7 +1275,7 @@ namespace TelneVan
             }
 
             // Arrow keys nudge
-            if (dx != 0 || dy != 0)
+            if ((dx != 0 || dy != 0) && e.OriginalSource is not TextBox)
             {
                 Designer.NudgeSelection(dx, dy);
                 e.Handled = true;

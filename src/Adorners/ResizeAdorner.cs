@@ -74,16 +74,16 @@ namespace TelneVan.Adorners
             // and Top.
             if (el.Parent is not Canvas _) return;
 
-            double newW = el.Width + (leftSide ? -dx : dx);
-            double newH = el.Height + (topSide ? -dy : dy);
+            double newW = el.Width + dx;
+            double newH = el.Height + dy;
 
             // 20 px minimum per side.
             if (newW < 20) newW = 20;
             if (newH < 20) newH = 20;
 
             // move para manter cantos quando redimensiona à esquerda/topo
-            if (leftSide) Canvas.SetLeft(el, Canvas.GetLeft(el) + dx);
-            if (topSide) Canvas.SetTop(el, Canvas.GetTop(el) + dy);
+            if (leftSide) Canvas.SetLeft(el, Canvas.GetLeft(el) - dx);
+            if (topSide) Canvas.SetTop(el, Canvas.GetTop(el) - dy);
 
             el.Width = newW;
             el.Height = newH;

@@ -35,7 +35,7 @@ namespace TelneVan.Controls
                 // the next mouse-up would be ignored and capture would stay held.
                 if (!_draggingEnabled)
                 {
-                    if (_isDragging)
+                    if (_isMouseDown)
                     {
                         _isDragging = false;
                         ReleaseMouseCapture();

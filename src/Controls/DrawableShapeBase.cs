@@ -40,9 +40,9 @@ namespace TelneVan.Controls
             base.OnRender(dc);
             if (ActualWidth <= 0 || ActualHeight <= 0) return;
 
-            // Odd whole-number strokes are shifted half a pixel so the line covers whole pixels.
-            // Example: thickness 1 draws at 0.5.
-            double offset = (StrokeThickness % 2 == 1) ? 0.5 : 0;
+            // The outline is centred half a stroke in, so it starts at the edge and whole-number
+            // strokes cover whole pixels. Example: thickness 1 draws at 0.5, thickness 2 at 1.
+            double offset = StrokeThickness / 2;
 
             // The rect is shrunk by one stroke width so the outline stays inside the control.
             var rect = new Rect(

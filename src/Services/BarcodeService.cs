@@ -15,9 +15,10 @@ namespace TelneVan.Services
         /// </summary>
         public static ImageSource GenerateBarcode(string text, int width, int height)
         {
-            // Null is encoded as an empty string rather than passed to the writer.
-            if (text == null)
-                text = string.Empty;
+            // Null or empty text is encoded as a single space, because the writer rejects empty
+            // contents.
+            if (string.IsNullOrEmpty(text))
+                text = " ";
 
             int w = Math.Max(120, width);
             int h = Math.Max(40, height);

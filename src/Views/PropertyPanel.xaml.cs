@@ -279,35 +279,35 @@ namespace TelneVan.Views
             if (!string.IsNullOrWhiteSpace(name)) _selected.DisplayName = name;
 
             // X
-            if (double.TryParse(TxtX.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double x))
+            if (double.TryParse(TxtX.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double x))
             {
                 x = Math.Round(x, 2);
                 Canvas.SetLeft(_selected, x);
                 TxtX.Text = FormatNumber(x);
             }
             // Y
-            if (double.TryParse(TxtY.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double y))
+            if (double.TryParse(TxtY.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double y))
             {
                 y = Math.Round(y, 2);
                 Canvas.SetTop(_selected, y);
                 TxtY.Text = FormatNumber(y);
             }
             // W
-            if (double.TryParse(TxtW.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double w) && w > 0)
+            if (double.TryParse(TxtW.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double w) && w > 0)
             {
                 w = Math.Round(w, 2);
                 _selected.Width = w;
                 TxtW.Text = FormatNumber(w);
             }
             // H
-            if (double.TryParse(TxtH.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double h) && h > 0)
+            if (double.TryParse(TxtH.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double h) && h > 0)
             {
                 h = Math.Round(h, 2);
                 _selected.Height = h;
                 TxtH.Text = FormatNumber(h);
             }
             // Rotation
-            if (double.TryParse(TxtRot.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double rot))
+            if (double.TryParse(TxtRot.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double rot))
             {
                 rot = Math.Round(rot, 2);
                 _selected.Rotation = rot;
@@ -325,7 +325,7 @@ namespace TelneVan.Views
             // Font props
             if (_selected is DraggableText txt)
             {
-                if (double.TryParse(TxtFontSize.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double fs) && fs > 0)
+                if (double.TryParse(TxtFontSize.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double fs) && fs > 0)
                 {
                     fs = Math.Round(fs, 2);
                     txt.SetFontSize(fs);
@@ -345,7 +345,7 @@ namespace TelneVan.Views
             // Border/stroke thickness
             if (_selected is DraggableRectangle rect)
             {
-                if (double.TryParse(TxtStroke.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double stroke) && stroke > 0)
+                if (double.TryParse(TxtStroke.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double stroke) && stroke > 0)
                 {
                     stroke = Math.Round(stroke, 2);
                     rect.SetStrokeThickness(stroke);
@@ -354,7 +354,7 @@ namespace TelneVan.Views
             }
             if (_selected is DraggableEllipse ellipse)
             {
-                if (double.TryParse(TxtStroke.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double stroke) && stroke > 0)
+                if (double.TryParse(TxtStroke.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double stroke) && stroke > 0)
                 {
                     stroke = Math.Round(stroke, 2);
                     ellipse.SetStrokeThickness(stroke);
@@ -363,7 +363,7 @@ namespace TelneVan.Views
             }
             if (_selected is DraggableLine line)
             {
-                if (double.TryParse(TxtStroke.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double stroke) && stroke > 0)
+                if (double.TryParse(TxtStroke.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double stroke) && stroke > 0)
                 {
                     stroke = Math.Round(stroke, 2);
                     line.SetStrokeThickness(stroke);

@@ -53,10 +53,10 @@ namespace TelneVan.Views
 
         private void ApplySize_Click(object s, RoutedEventArgs e)
         {
-            // Both sizes parse with invariant culture, so a comma decimal such as "12,5" is not
-            // read as 12.5. If either fails, nothing is raised.
-            if (double.TryParse(TxtW.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var w) &&
-                double.TryParse(TxtH.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var h))
+            // Both sizes parse with invariant culture and no thousands separator, so a comma
+            // decimal such as "12,5" is refused. If either fails, nothing is raised.
+            if (double.TryParse(TxtW.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var w) &&
+                double.TryParse(TxtH.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var h))
             {
                 // Values are rounded before being written back and raised, so the box text and the
                 // event carry the same number.
@@ -89,7 +89,7 @@ namespace TelneVan.Views
             double spacing = 5;
             // Zero, negative or unparsable spacing keeps the 5 mm default, and the box text is
             // left as typed.
-            if (TxtGrid != null && double.TryParse(TxtGrid.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var g) && g > 0)
+            if (TxtGrid != null && double.TryParse(TxtGrid.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var g) && Math.Round(g, 2) > 0)
             {
                 spacing = Math.Round(g, 2);
                 TxtGrid.Text = FormatNumber(spacing);
