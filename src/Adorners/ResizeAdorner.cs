@@ -15,7 +15,7 @@ namespace TelneVan.Adorners
     {
         private readonly Thumb _topLeft, _topRight, _bottomLeft, _bottomRight;
         private readonly VisualCollection _visuals;
-        private const double TH = 8.0;
+        private const double ThumbSize = 8.0;
 
         public ResizeAdorner(UIElement adorned) : base(adorned)
         {
@@ -41,16 +41,15 @@ namespace TelneVan.Adorners
 
         private Thumb BuildThumb(Cursor cursor)
         {
-            var t = new Thumb
+            return new Thumb
             {
                 Cursor = cursor,
-                Width = TH,
-                Height = TH,
+                Width = ThumbSize,
+                Height = ThumbSize,
                 Background = Brushes.White,
                 BorderBrush = Brushes.DodgerBlue,
                 BorderThickness = new Thickness(1)
             };
-            return t;
         }
 
         protected override Size ArrangeOverride(Size finalSize)
@@ -59,10 +58,10 @@ namespace TelneVan.Adorners
             double w = el.ActualWidth;
             double h = el.ActualHeight;
 
-            _topLeft.Arrange(new Rect(-TH / 2, -TH / 2, TH, TH));
-            _topRight.Arrange(new Rect(w - TH / 2, -TH / 2, TH, TH));
-            _bottomLeft.Arrange(new Rect(-TH / 2, h - TH / 2, TH, TH));
-            _bottomRight.Arrange(new Rect(w - TH / 2, h - TH / 2, TH, TH));
+            _topLeft.Arrange(new Rect(-ThumbSize / 2, -ThumbSize / 2, ThumbSize, ThumbSize));
+            _topRight.Arrange(new Rect(w - ThumbSize / 2, -ThumbSize / 2, ThumbSize, ThumbSize));
+            _bottomLeft.Arrange(new Rect(-ThumbSize / 2, h - ThumbSize / 2, ThumbSize, ThumbSize));
+            _bottomRight.Arrange(new Rect(w - ThumbSize / 2, h - ThumbSize / 2, ThumbSize, ThumbSize));
 
             return finalSize;
         }
@@ -72,7 +71,7 @@ namespace TelneVan.Adorners
             var el = (FrameworkElement)AdornedElement;
             // Only elements directly inside a Canvas are resized, since the move uses Canvas.Left
             // and Top.
-            if (el.Parent is not Canvas _) return;
+            if (el.Parent is not Canvas) return;
 
             double newW = el.Width + dx;
             double newH = el.Height + dy;
