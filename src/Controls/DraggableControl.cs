@@ -150,7 +150,7 @@ namespace TelneVan.Controls
             // leaves it during a fast drag.
             CaptureMouse();
 
-            _dragSurface = FindDragSurface() ?? (UIElement)this;
+            _dragSurface = FindDragSurface() ?? this;
             _dragCanvas = _dragSurface as Canvas;
 
             _dragStart = e.GetPosition(_dragSurface);
@@ -173,7 +173,7 @@ namespace TelneVan.Controls
             if (!_draggingEnabled) return;
             if (!_isMouseDown) return;
 
-            var surface = _dragSurface ?? FindDragSurface() ?? (UIElement)this;
+            var surface = _dragSurface ?? FindDragSurface() ?? this;
             var p = e.GetPosition(surface);
 
             var dx = p.X - _dragStart.X;
