@@ -260,7 +260,7 @@ namespace TelneVan
         /// </summary>
         private static string NormalizeLabelOpenPath(string chosenPath)
         {
-            string full = ResolveFullPathStatic(chosenPath);
+            string full = ResolveFullPath(chosenPath);
             if (full.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
                 return full;
 
@@ -293,7 +293,7 @@ namespace TelneVan
                 string baseName = file;
 
                 if (baseName.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
-                    baseName = baseName.Substring(0, baseName.Length - 5);
+                    baseName = baseName.Substring(0, baseName.Length - ".json".Length);
 
                 while (baseName.EndsWith(".lxbl", StringComparison.OrdinalIgnoreCase))
                     baseName = baseName.Substring(0, baseName.Length - ".lxbl".Length);
@@ -357,8 +357,7 @@ namespace TelneVan
                 var full = NormalizeLabelSavePath(path);
                 PrepareImagesForSave(full);
 
-                var recipe = Designer.BuildRecipe();
-                RecipeService.Save(recipe, full);
+                RecipeService.Save(Designer.BuildRecipe(), full);
 
                 // Assigned only after PrepareImagesForSave, which resolves existing relative image
                 // paths against the folder of the previous _currentFilePath. On a Save As to
@@ -387,7 +386,7 @@ namespace TelneVan
         private static string NormalizeLabelSavePath(string path)
         {
             // Make absolute paths
-            var full = ResolveFullPathStatic(path);
+            var full = ResolveFullPath(path);
 
             // If user gave "....lxbl" with no ext, add ".json" (so it becomes ....lxbl.json)
             if (full.EndsWith(".lxbl", StringComparison.OrdinalIgnoreCase))
@@ -438,7 +437,7 @@ namespace TelneVan
         private static (string labelDir, string baseName, string assetsDir, string imagesDir) GetPerLabelFolders(string labelFullPath)
         {
             // labelFullPath should be ".../something.lxbl.json"
-            var full = ResolveFullPathStatic(labelFullPath);
+            var full = ResolveFullPath(labelFullPath);
 
             var dir = Path.GetDirectoryName(full) ?? "";
             var baseName = GetLabelBaseName(full);
@@ -796,9 +795,7 @@ namespace TelneVan
             if (dlg.ShowDialog() != true)
                 return;
 
-            var opt = dlg.Result;
-
-            PrintService.Print(Designer, _dataService, opt);
+            PrintService.Print(Designer, _dataService, dlg.Result);
         }
 
         private void Zoom100_Click(object s, RoutedEventArgs e) => Designer.SetZoom(1.0);
@@ -904,8 +901,7 @@ namespace TelneVan
                 if (!File.Exists(p))
                     return;
 
-                var lines = File.ReadAllLines(p);
-                foreach (var line in lines)
+                foreach (var line in File.ReadAllLines(p))
                 {
                     var raw = line.Trim();
                     if (string.IsNullOrWhiteSpace(raw))
@@ -1123,8 +1119,7 @@ namespace TelneVan
         {
             if (LstControls == null) return;
 
-            var controls = Designer.GetControls();
-            LstControls.ItemsSource = controls;
+            LstControls.ItemsSource = Designer.GetControls();
 
             _suppressListSelection = true;
             LstControls.SelectedItem = Designer.PrimarySelection;
@@ -1344,12 +1339,6 @@ namespace TelneVan
         {
             // Some events give "filePath", others aren't necessarily absolute.
             // This keeps things consistent.
-            try { return System.IO.Path.GetFullPath(path); }
-            catch { return path; }
-        }
-
-        private static string ResolveFullPathStatic(string path)
-        {
             try { return System.IO.Path.GetFullPath(path); }
             catch { return path; }
         }
