@@ -148,8 +148,7 @@ namespace TelneVan.Controls
             set
             {
                 // Any angle other than 90 or -90 becomes horizontal.
-                var mode = ModeFromAngle(value);
-                SetOrientationCore(mode, swapWH: true, keepCenter: true);
+                SetOrientationCore(ModeFromAngle(value), swapWH: true, keepCenter: true);
             }
         }
 

@@ -105,10 +105,8 @@ namespace TelneVan.Views
             TxtY.Text = FormatNumber(top);
 
             // Width/Height from actual rendered element size, not just the Width/Height property:
-            double w = GetEffectiveWidth(control);
-            double h = GetEffectiveHeight(control);
-            TxtW.Text = FormatNumber(w);
-            TxtH.Text = FormatNumber(h);
+            TxtW.Text = FormatNumber(GetEffectiveWidth(control));
+            TxtH.Text = FormatNumber(GetEffectiveHeight(control));
 
             TxtRot.Text = FormatNumber(control.Rotation);
             TxtContent.Text = control.GetContentText();
@@ -401,10 +399,8 @@ namespace TelneVan.Views
             double top = Canvas.GetTop(_selected); if (double.IsNaN(top)) top = 0;
             TxtX.Text = FormatNumber(left);
             TxtY.Text = FormatNumber(top);
-            double w = GetEffectiveWidth(_selected);
-            double h = GetEffectiveHeight(_selected);
-            TxtW.Text = FormatNumber(w);
-            TxtH.Text = FormatNumber(h);
+            TxtW.Text = FormatNumber(GetEffectiveWidth(_selected));
+            TxtH.Text = FormatNumber(GetEffectiveHeight(_selected));
         }
 
         // Helper for safe w/h fetch
